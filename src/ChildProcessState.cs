@@ -1,0 +1,9 @@
+namespace Base
+{
+    public enum ChildProcessState
+    {
+        NotStarted,
+        Running,
+        Exited,
+    }
+}

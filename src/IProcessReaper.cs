@@ -1,0 +1,9 @@
+using System;
+
+namespace Base
+{
+    public interface IProcessReaper
+    {
+        IDisposable ReapProcess(int parentpid, int childpid);
+    }
+}

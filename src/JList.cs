@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Base
+{
+    public class JList : List<object>
+    {
+    }
+}
