@@ -114,7 +114,7 @@ namespace Base
         /// <summary>
         /// Runs as a small state machine over single characters. Only ',' is treated as a
         /// separator, whatever delimiter the writer used. Rows are yielded lazily, and a last row
-        /// with no trailing newline is dropped when input ends.
+        /// with no trailing newline is given too when input ends.
         /// </summary>
         public static IEnumerable<String[]> Parse(TextReader sr)
         {
@@ -128,7 +128,14 @@ namespace Base
                 var i = sr.Read();
                 // Read returns -1 at end of input. A NUL character (0) also stops parsing here.
                 if (i <= 0)
+                {
+                    if (state != State.ReadAny || line.Count > 0)
+                    {
+                        line.Add(sb.ToString());
+                        yield return line.ToArray();
+                    }
                     yield break;
+                }
                 if (i == '\n')
                 {
                     lnum++;

@@ -657,19 +657,23 @@ namespace Base
                 // The length is known only for seekable streams and counts from the current
                 // position.
                 if (stream.CanSeek)
-                    ContentLength = stream.Length - stream.Position;
+                {
+                    _start = stream.Position;
+                    ContentLength = stream.Length - _start;
+                }
             }
 
             public override async Task CopyToStreamAsync(Stream dest)
             {
                 await _stream.CopyToAsync(dest);
-                // Rewinding to 0 lets the body be written twice, once for the hash and once for
-                // the send. This only works on seekable streams and starts from 0, not from the
-                // original position.
-                _stream.Position = 0;
+                // Rewinding a seekable stream to where it started lets the body be written twice,
+                // once for the hash and once for the send.
+                if (_stream.CanSeek)
+                    _stream.Position = _start;
             }
 
             Stream _stream;
+            long _start;
         };
 
         class BytesContent : Content

@@ -35,14 +35,14 @@ namespace Base.Tests
         [InlineData("a\\,b,c\\n\n", "a,b|c\\n")]
         [InlineData("\"ab\"c,d\n", "\"ab\"c|d")]
         [InlineData("a,\n,b\n", "a|/|b")]
+        [InlineData("a,b\nc,d", "a|b/c|d")]
+        [InlineData("x,", "x|")]
+        [InlineData("\"q\"", "q")]
+        [InlineData("", "")]
+        [InlineData("a\n", "a")]
         public void ParserRules(String input, String expected)
         {
-            Assert.Equal(expected, _Parse(input));
-        }
-
-        static String _Parse(String input)
-        {
-            return String.Join("/", CSVParser.Parse(new StringReader(input)).Select(r => String.Join("|", r)));
+            Assert.Equal(expected, String.Join("/", CSVParser.Parse(new StringReader(input)).Select(r => String.Join("|", r))));
         }
     }
 }

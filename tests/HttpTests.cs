@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -79,16 +80,6 @@ namespace Base.Tests
         }
 
         [Fact]
-        public async Task ResponseReadsAsBytes()
-        {
-            using (var server = new LoopbackServer(ctx => LoopbackServer.Reply(ctx, 200, "bytes")))
-            using (var result = await EasyHttp.GetAsync(new EasyHttp.Params { Url = server.Url }))
-            {
-                Assert.Equal(Encoding.UTF8.GetBytes("bytes"), (await result.GetByteBufferAsync()).ToArray());
-            }
-        }
-
-        [Fact]
         public async Task MultipartFormReachesServer()
         {
             var form = new EasyHttp.MultiPartFormContent();
@@ -112,7 +103,7 @@ namespace Base.Tests
             using (var result = await EasyHttp.GetAsync(new EasyHttp.Params { Url = server.Url }))
             {
                 Assert.Equal(404, result.StatusCode);
-                Assert.Equal("missing", await result.GetStringAsync());
+                Assert.Equal(Encoding.UTF8.GetBytes("missing"), (await result.GetByteBufferAsync()).ToArray());
             }
         }
 
@@ -211,6 +202,37 @@ namespace Base.Tests
             finally
             {
                 EasyHttp.DnsProvider = null;
+            }
+        }
+
+        [Fact]
+        public async Task NonSeekableStreamBodyIsSent()
+        {
+            var packed = new MemoryStream();
+            using (var gz = new GZipStream(packed, CompressionMode.Compress, true))
+                gz.Write(Encoding.UTF8.GetBytes("streamed"));
+            packed.Position = 0;
+            using (var server = new LoopbackServer(ctx => LoopbackServer.Reply(ctx, 201, "made")))
+            using (var result = await EasyHttp.PostAsync(new EasyHttp.Params { Url = server.Url, Content = EasyHttp.ContentFromStream(new GZipStream(packed, CompressionMode.Decompress)) }))
+            {
+                Assert.Equal(201, result.StatusCode);
+                Assert.Equal("made", await result.GetStringAsync());
+                Assert.Equal("streamed", server.Body);
+            }
+        }
+
+        [Fact]
+        public async Task StreamBodyFromItsPositionIsSignedAndSent()
+        {
+            var auth = new Signer();
+            var s = new MemoryStream(Encoding.UTF8.GetBytes("xxpayload"));
+            s.Position = 2;
+            using (var server = new LoopbackServer(ctx => LoopbackServer.Reply(ctx, 201, "made")))
+            using (var result = await EasyHttp.PostAsync(new EasyHttp.Params { Url = server.Url, Content = EasyHttp.ContentFromStream(s) }, auth: auth))
+            {
+                Assert.Equal(201, result.StatusCode);
+                Assert.Equal("payload", server.Body);
+                Assert.Contains(Signer.Hash(Encoding.UTF8.GetBytes("payload")), auth.Seen);
             }
         }
 
