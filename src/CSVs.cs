@@ -36,10 +36,11 @@ namespace Base
                     first = false;
                 else
                     _w.Write(_delimiter);
-                // A field is quoted when it holds the delimiter, a double quote or a newline;
-                // inner quotes are doubled, so a"b is written as "a""b". A lone carriage return is
-                // not a trigger, and a null field throws.
-                if (l.Contains(_delimiter) || l.Contains('"') || l.Contains('\n'))
+                // A field is quoted when it holds the delimiter, a double quote or a newline, or
+                // ends with a backslash, which the parser would read as escaping the delimiter
+                // after it; inner quotes are doubled, so a"b is written as "a""b". A lone carriage
+                // return is not a trigger, and a null field throws.
+                if (l.Contains(_delimiter) || l.Contains('"') || l.Contains('\n') || l.EndsWith('\\'))
                 {
                     _w.Write('"');
                     _w.Write(l.Replace("\"", "\"\""));
@@ -64,7 +65,7 @@ namespace Base
                     _w.Write(_delimiter);
                 // Uses the same quoting rule as the params overload, and the two should be kept in
                 // step.
-                if (l.Contains(_delimiter) || l.Contains('"') || l.Contains('\n'))
+                if (l.Contains(_delimiter) || l.Contains('"') || l.Contains('\n') || l.EndsWith('\\'))
                 {
                     _w.Write('"');
                     _w.Write(l.Replace("\"", "\"\""));
@@ -131,6 +132,8 @@ namespace Base
                 {
                     if (state != State.ReadAny || line.Count > 0)
                     {
+                        if (state == State.ReadEscaped)
+                            sb.Append('\\');
                         line.Add(sb.ToString());
                         yield return line.ToArray();
                     }
@@ -180,7 +183,8 @@ namespace Base
                         break;
                     case State.ReadEscaped:
                         // Only a comma is unescaped. For any other character the backslash is
-                        // kept, so \n stays as the two characters backslash and n.
+                        // kept, so \n stays as the two characters backslash and n, and a newline
+                        // still ends the row.
                         if (i == ',')
                         {
                             state = State.ReadNonQuoted;
@@ -190,6 +194,8 @@ namespace Base
                         {
                             state = State.ReadNonQuoted;
                             sb.Append('\\');
+                            if (i == '\n')
+                                goto again;
                             sb.Append((char)i);
                         }
                         break;
@@ -205,6 +211,9 @@ namespace Base
                                 state = State.ReadEscaped;
                                 break;
                             case '\n':
+                                // The carriage return of a CRLF line end is not part of the field.
+                                if (sb.Length > 0 && sb[sb.Length - 1] == '\r')
+                                    sb.Length--;
                                 line.Add(sb.ToString());
                                 sb.Clear();
                                 yield return line.ToArray();
@@ -251,6 +260,9 @@ namespace Base
                                     line.Add(sb.ToString());
                                     sb.Clear();
                                     state = State.ReadAny;
+                                    break;
+                                // The carriage return of a CRLF line end waits for its newline.
+                                case '\r':
                                     break;
                                 // Text after a closing quote means the quotes were part of the
                                 // value. The quotes are rebuilt and inner quotes re-doubled, so

@@ -213,7 +213,7 @@ namespace Base
             var defaulttimeout = method == HttpMethod.Post || method == HttpMethod.Put ? TimeSpan.FromSeconds(600) : TimeSpan.FromSeconds(120);
             var timeout = p.TimeOut.HasValue ? p.TimeOut.Value : defaulttimeout;
 
-            var timeout_cts = new CancellationTokenSource(timeout);
+            using var timeout_cts = new CancellationTokenSource(timeout);
             var timer = new System.Diagnostics.Stopwatch();
             timer.Start();
             var url = "<<Unassigned>>";
@@ -469,7 +469,7 @@ namespace Base
         public static Content ContentFromBytes(byte[] buf, int offset = 0, int count = -1, String contenttype = null)
         {
             if (count == -1)
-                count = buf.Length;
+                count = buf.Length - offset;
             return new BytesContent(buf, offset, count, contenttype);
         }
 
@@ -556,9 +556,8 @@ namespace Base
             public MultiPartContent(String contenttype = null) : base()
             {
                 _boundary = Guid.NewGuid().ToString("N");
-                // Uses a fresh GUID as the boundary. The trailing CRLF is part of the stored
-                // header value.
-                Headers["Content-Type"] = string.Format("{0}; boundary=\"{1}\"\r\n", contenttype ?? "multipart/mixed", _boundary);
+                // Uses a fresh GUID as the boundary.
+                Headers["Content-Type"] = string.Format("{0}; boundary=\"{1}\"", contenttype ?? "multipart/mixed", _boundary);
             }
 
             public void Add(Content content)
@@ -665,11 +664,17 @@ namespace Base
 
             public override async Task CopyToStreamAsync(Stream dest)
             {
+                // A stream that can't seek is read into memory first. Rewinding to where the body
+                // started lets it be written twice, once for the hash and once for the send.
+                if (!_stream.CanSeek)
+                {
+                    var ms = new MemoryStream();
+                    await _stream.CopyToAsync(ms);
+                    ms.Position = 0;
+                    _stream = ms;
+                }
                 await _stream.CopyToAsync(dest);
-                // Rewinding a seekable stream to where it started lets the body be written twice,
-                // once for the hash and once for the send.
-                if (_stream.CanSeek)
-                    _stream.Position = _start;
+                _stream.Position = _start;
             }
 
             Stream _stream;

@@ -15,13 +15,13 @@ namespace Base.Tests
             {
                 using (var w = new CSVWriter(path))
                 {
-                    w.WriteLine("plain", "a,b", "say \"hi\"", "two\nlines");
-                    w.WriteLine(new[] { "x", "", "y,z" }.AsEnumerable());
+                    w.WriteLine("plain", "a,b", "say \"hi\"", "two\nlines", "dir\\", "end");
+                    w.WriteLine(new[] { "x\\", "", "y,z" }.AsEnumerable());
                 }
-                Assert.Equal("plain,\"a,b\",\"say \"\"hi\"\"\",\"two\nlines\"\nx,,\"y,z\"\n", File.ReadAllText(path));
+                Assert.Equal("plain,\"a,b\",\"say \"\"hi\"\"\",\"two\nlines\",\"dir\\\",end\n\"x\\\",,\"y,z\"\n", File.ReadAllText(path));
                 var rows = CSVParser.Parse(path).ToList();
-                Assert.Equal(new[] { "plain", "a,b", "say \"hi\"", "two\nlines" }, rows[0]);
-                Assert.Equal(new[] { "x", "", "y,z" }, rows[1]);
+                Assert.Equal(new[] { "plain", "a,b", "say \"hi\"", "two\nlines", "dir\\", "end" }, rows[0]);
+                Assert.Equal(new[] { "x\\", "", "y,z" }, rows[1]);
                 Assert.Equal(2, rows.Count);
             }
             finally
@@ -40,6 +40,8 @@ namespace Base.Tests
         [InlineData("\"q\"", "q")]
         [InlineData("", "")]
         [InlineData("a\n", "a")]
+        [InlineData("a\\\nb\\", "a\\/b\\")]
+        [InlineData("a,b\r\n\"c\"\r\n", "a|b/c")]
         public void ParserRules(String input, String expected)
         {
             Assert.Equal(expected, String.Join("/", CSVParser.Parse(new StringReader(input)).Select(r => String.Join("|", r))));

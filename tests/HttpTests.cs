@@ -84,13 +84,14 @@ namespace Base.Tests
         {
             var form = new EasyHttp.MultiPartFormContent();
             form.Add(EasyHttp.ContentFromString("v1"), "field");
-            form.Add(EasyHttp.ContentFromBytes(new byte[] { 65, 66 }, contenttype: "application/octet-stream"), "file", "a.bin");
+            form.Add(EasyHttp.ContentFromBytes(new byte[] { 0, 65, 66 }, 1, contenttype: "application/octet-stream"), "file", "a.bin");
             using (var server = new LoopbackServer())
             using (var result = await EasyHttp.PostAsync(new EasyHttp.Params { Url = server.Url, Content = form }))
             {
                 Assert.Equal(200, result.StatusCode);
                 var boundary = server.Request.ContentType.Split("boundary=\"")[1].TrimEnd('"');
                 Assert.StartsWith("multipart/form-data;", server.Request.ContentType);
+                Assert.Equal(form.Headers["Content-Type"], server.Request.ContentType);
                 Assert.Contains("--" + boundary + "\r\nContent-Length: 2\r\nContent-Disposition: form-data; name=field\r\n\r\nv1\r\n", server.Body);
                 Assert.Contains("Content-Disposition: form-data; name=file; filename=\"a.bin\"\r\n\r\nAB\r\n--" + boundary + "--\r\n", server.Body);
             }
@@ -205,15 +206,17 @@ namespace Base.Tests
             }
         }
 
-        [Fact]
-        public async Task NonSeekableStreamBodyIsSent()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task NonSeekableStreamBodyIsSent(Boolean signed)
         {
             var packed = new MemoryStream();
             using (var gz = new GZipStream(packed, CompressionMode.Compress, true))
                 gz.Write(Encoding.UTF8.GetBytes("streamed"));
             packed.Position = 0;
             using (var server = new LoopbackServer(ctx => LoopbackServer.Reply(ctx, 201, "made")))
-            using (var result = await EasyHttp.PostAsync(new EasyHttp.Params { Url = server.Url, Content = EasyHttp.ContentFromStream(new GZipStream(packed, CompressionMode.Decompress)) }))
+            using (var result = await EasyHttp.PostAsync(new EasyHttp.Params { Url = server.Url, Content = EasyHttp.ContentFromStream(new GZipStream(packed, CompressionMode.Decompress)) }, auth: signed ? new Signer() : null))
             {
                 Assert.Equal(201, result.StatusCode);
                 Assert.Equal("made", await result.GetStringAsync());
