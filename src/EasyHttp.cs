@@ -87,7 +87,7 @@ namespace Base
             var s = await GetStringAsync();
             try
             {
-                return (JDictionary)(JSON.JsonDecode(s));
+                return (JDictionary)JSON.JsonDecode(s);
             }
             catch (Exception ex)
             {
@@ -100,7 +100,7 @@ namespace Base
             var s = await GetStringAsync();
             try
             {
-                return (JList)(JSON.JsonDecode(s));
+                return (JList)JSON.JsonDecode(s);
             }
             catch (Exception ex)
             {
@@ -114,8 +114,8 @@ namespace Base
         /// </summary>
         public void Dispose()
         {
-            HttpWebResponse resp = Interlocked.Exchange(ref _resp, (HttpWebResponse)null);
-            Stream stream = Interlocked.Exchange(ref _stream, (Stream)null);
+            HttpWebResponse resp = Interlocked.Exchange(ref _resp, null);
+            Stream stream = Interlocked.Exchange(ref _stream, null);
             if (resp != null) { try { resp.Dispose(); } catch { } }
             if (stream != null) { try { stream.Dispose(); } catch { } }
         }
