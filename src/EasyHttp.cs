@@ -394,11 +394,9 @@ namespace Base
                             req.ContentLength = 0;
                     }
 
-                    HttpResult result;
-
                     canceltoken.ThrowIfCancellationRequested();
 
-                    result = new HttpResult((HttpWebResponse)await Task<WebResponse>.Factory.FromAsync(req.BeginGetResponse, req.EndGetResponse, req));
+                    var result = new HttpResult((HttpWebResponse)await Task<WebResponse>.Factory.FromAsync(req.BeginGetResponse, req.EndGetResponse, req));
 
                     timer.Stop();
                     if (p.Trace)
@@ -605,19 +603,16 @@ namespace Base
                     {
                         sb.AppendFormat("{0}: {1}\r\n", h.Key, h.Value);
                     }
-                    sb.AppendFormat("\r\n");
-                    var s = sb.ToString();
-                    var b = Encoding.UTF8.GetBytes(s);
+                    sb.Append("\r\n");
+                    var b = Encoding.UTF8.GetBytes(sb.ToString());
                     await dest.WriteAsync(b, 0, b.Length);
                     await c.CopyToStreamAsync(dest);
                     sb.Clear();
                 }
 
                 sb.AppendFormat("\r\n--{0}--\r\n", _boundary);
-                var ss = sb.ToString();
-                var bb = Encoding.UTF8.GetBytes(ss);
+                var bb = Encoding.UTF8.GetBytes(sb.ToString());
                 await dest.WriteAsync(bb, 0, bb.Length);
-                sb.Clear();
             }
 
             private String _boundary;
